@@ -338,7 +338,7 @@ namespace Tmds.DBus.SourceGenerator
             writer.WriteString("Label");
             // The Set call carries the value as a variant, so the string goes out with its type
             // "s" attached, as the "ssv" signature requires.
-            writer.WriteVariant(value);
+            writer.WriteVariantString(value);
             MessageBuffer message = writer.CreateMessage();
             writer.Dispose();
             return message;

@@ -299,7 +299,7 @@ namespace Tmds.DBus.SourceGenerator
                 signature: "ssv");
             writer.WriteString(Interface);
             writer.WriteString("Attributes");
-            writer.WriteVariant(value);
+            writer.WriteVariant(new Dict<string, string>(value).AsVariant());
             return writer.CreateMessage();
         }
 
@@ -328,7 +328,7 @@ namespace Tmds.DBus.SourceGenerator
                 signature: "ssv");
             writer.WriteString(Interface);
             writer.WriteString("Label");
-            writer.WriteVariant(value);
+            writer.WriteVariantString(value);
             return writer.CreateMessage();
         }
 
