@@ -42,10 +42,13 @@ dbus-run-session -- bash -c '
     while sleep 1; do
         for window in $(xdotool search --onlyvisible --class gcr-prompter 2>/dev/null); do
             xdotool windowfocus --sync "$window" 2>/dev/null || continue
+            sleep 0.5
+            xdotool type "$KEYRING_PASSWORD"
+            sleep 0.3
+            xdotool key Tab
             sleep 0.3
             xdotool type "$KEYRING_PASSWORD"
-            xdotool key Tab
-            xdotool type "$KEYRING_PASSWORD"
+            sleep 0.3
             xdotool key Return
         done
     done &

@@ -59,6 +59,36 @@ namespace Security.Tests
             return item;
         }
 
+        /// <summary>
+        /// Runs a prompt through Prompt and waits for its Completed signal; with-keyring.sh's
+        /// answerer types the password into gcr-prompter.
+        /// </summary>
+        public async Task<(bool dismissed, DBusVariantItem result)> PromptAsync(ObjectPath path, bool dismiss = false)
+        {
+            var prompt = new OrgFreedesktopSecretPrompt(Connection, Destination, path);
+            var completed = new TaskCompletionSource<(bool, DBusVariantItem)>(TaskCreationOptions.RunContinuationsAsynchronously);
+            using var watch = await prompt.WatchCompletedAsync((exception, value) =>
+            {
+                if (exception == null)
+                {
+                    completed.TrySetResult(value);
+                }
+            });
+            await (dismiss ? prompt.DismissAsync() : prompt.PromptAsync(""));
+            return await completed.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        }
+
+        /// <summary>Creates a collection through its prompt and returns its path.</summary>
+        public async Task<ObjectPath> CreateCollectionAsync(string label)
+        {
+            var properties = new Dictionary<string, DBusVariantItem> { ["org.freedesktop.Secret.Collection.Label"] = new DBusVariantItem("s", label) };
+            var (collection, prompt) = await Service.CreateCollectionAsync(properties, "");
+            Xunit.Assert.Equal("/", collection.ToString());
+            var (dismissed, result) = await PromptAsync(prompt);
+            Xunit.Assert.False(dismissed);
+            return (ObjectPath)result.Value;
+        }
+
         public void Dispose() => Connection.Dispose();
     }
 }

@@ -1,0 +1,69 @@
+using System;
+using System.Threading.Tasks;
+using Tmds.DBus.Protocol;
+using Xunit;
+
+namespace Security.Tests
+{
+    public class SignalTests
+    {
+        /// <summary>A handler that hands on the first value it is called with that is wanted, and the task that gives it.</summary>
+        private static (Action<Exception?, T> handler, Task<T> value) Catch<T>(Func<T, bool> wanted)
+        {
+            var caught = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+            return ((exception, value) =>
+            {
+                if (exception == null && wanted(value))
+                {
+                    caught.TrySetResult(value);
+                }
+            }, caught.Task);
+        }
+
+        private static (Action<Exception?, ObjectPath> handler, Task<string> path) Catch()
+        {
+            var (handler, path) = Catch<ObjectPath>(_ => true);
+            return (handler, path.ContinueWith(p => p.Result.ToString()));
+        }
+
+        private static Task<T> Within<T>(Task<T> value) => value.WaitAsync(TimeSpan.FromSeconds(10));
+
+        [Fact]
+        public async Task ServiceSignalsCarryTheCollection()
+        {
+            using var keyring = await Keyring.OpenAsync();
+            var (createdHandler, created) = Catch();
+            var (changedHandler, changed) = Catch();
+            var (deletedHandler, deleted) = Catch();
+            using var watchCreated = await keyring.Service.WatchCollectionCreatedAsync(createdHandler);
+            using var watchChanged = await keyring.Service.WatchCollectionChangedAsync(changedHandler);
+            using var watchDeleted = await keyring.Service.WatchCollectionDeletedAsync(deletedHandler);
+
+            var path = await keyring.CreateCollectionAsync("Signals");
+            Assert.Equal(path.ToString(), await Within(created));
+            await keyring.Collection(path).SetLabelPropertyAsync("Signals renamed");
+            Assert.Equal(path.ToString(), await Within(changed));
+            await keyring.Collection(path).DeleteAsync();
+            Assert.Equal(path.ToString(), await Within(deleted));
+        }
+
+        [Fact]
+        public async Task CollectionSignalsCarryTheItem()
+        {
+            using var keyring = await Keyring.OpenAsync();
+            var (createdHandler, created) = Catch();
+            var (changedHandler, changed) = Catch();
+            var (deletedHandler, deleted) = Catch();
+            using var watchCreated = await keyring.Login.WatchItemCreatedAsync(createdHandler);
+            using var watchChanged = await keyring.Login.WatchItemChangedAsync(changedHandler);
+            using var watchDeleted = await keyring.Login.WatchItemDeletedAsync(deletedHandler);
+
+            var path = await keyring.StoreAsync(Keyring.NewAttributes(), "signals", "secret");
+            Assert.Equal(path.ToString(), await Within(created));
+            await keyring.Item(path).SetLabelPropertyAsync("signals renamed");
+            Assert.Equal(path.ToString(), await Within(changed));
+            await keyring.Item(path).DeleteAsync();
+            Assert.Equal(path.ToString(), await Within(deleted));
+        }
+    }
+}
