@@ -232,7 +232,7 @@ namespace Tmds.DBus.SourceGenerator
             var changed = new List<string>();
             // The invalidated names come after the changed dictionary, so ReadProperties has to
             // run first. Reversing the order would read from the wrong place in the body.
-            return new PropertyChanges<Properties>(ReadProperties(ref reader, changed), changed.ToArray(), reader.ReadArray_as());
+            return new PropertyChanges<Properties>(ReadProperties(ref reader, changed), reader.ReadArray_as(), changed.ToArray());
         }
 
         private MessageBuffer CreateDeleteMessage()

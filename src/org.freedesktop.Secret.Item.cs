@@ -168,8 +168,8 @@ namespace Tmds.DBus.SourceGenerator
             while (reader.HasNext(headersEnd))
             {
                 var member = reader.ReadString();
-                // Names not listed here fall through with their variant left unread; the switch
-                // only handles the five names this interface defines.
+                // Names not listed here have their variant read past; the switch only handles the
+                // five names this interface defines.
                 switch (member)
                 {
                     case "Locked":
@@ -199,6 +199,9 @@ namespace Tmds.DBus.SourceGenerator
                         reader.ReadSignature("t");
                         props.Modified = reader.ReadUInt64();
                         changed?.Add("Modified");
+                        break;
+                    default:
+                        reader.ReadVariantValue();
                         break;
                 }
             }

@@ -350,7 +350,7 @@ namespace Tmds.DBus.SourceGenerator
             // Invalidated names come without values; a handler seeing "Collections" here should
             // fetch it again with GetCollectionsPropertyAsync.
             var invalidated = reader.ReadArray_as();
-            return new PropertyChanges<OrgFreedesktopSecretService.Properties>(props, changed.ToArray(), invalidated);
+            return new PropertyChanges<OrgFreedesktopSecretService.Properties>(props, invalidated, changed.ToArray());
         }
 
         /// <summary>

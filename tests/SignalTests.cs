@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using Tmds.DBus.Protocol;
+using Tmds.DBus.SourceGenerator;
 using Xunit;
 
 namespace Security.Tests
@@ -27,6 +28,13 @@ namespace Security.Tests
         }
 
         private static Task<T> Within<T>(Task<T> value) => value.WaitAsync(TimeSpan.FromSeconds(10));
+
+        private static void AssertChanged<T>(PropertyChanges<T> changes, string name)
+        {
+            Assert.Contains(name, changes.Changed);
+            Assert.True(changes.HasChanged(name));
+            Assert.False(changes.IsInvalidated(name));
+        }
 
         [Fact]
         public async Task ServiceSignalsCarryTheCollection()
@@ -64,6 +72,28 @@ namespace Security.Tests
             Assert.Equal(path.ToString(), await Within(changed));
             await keyring.Item(path).DeleteAsync();
             Assert.Equal(path.ToString(), await Within(deleted));
+        }
+    
+        [Fact]
+        public async Task PropertyChangesCarryTheNewValues()
+        {
+            using var keyring = await Keyring.OpenAsync();
+            var (collectionHandler, collectionChanges) = Catch<PropertyChanges<OrgFreedesktopSecretCollection.Properties>>(c => c.Properties.Label == "Login renamed");
+            using var watchCollection = await keyring.Login.WatchPropertiesChangedAsync(collectionHandler);
+            await keyring.Login.SetLabelPropertyAsync("Login renamed");
+            AssertChanged(await Within(collectionChanges), "Label");
+
+            var item = keyring.Item(await keyring.StoreAsync(Keyring.NewAttributes(), "before", "secret"));
+            var (itemHandler, itemChanges) = Catch<PropertyChanges<OrgFreedesktopSecretItem.Properties>>(c => c.Properties.Label == "after");
+            using var watchItem = await item.WatchPropertiesChangedAsync(itemHandler);
+            await item.SetLabelPropertyAsync("after");
+            AssertChanged(await Within(itemChanges), "Label");
+
+            var path = await keyring.CreateCollectionAsync("Watched");
+            var (serviceHandler, serviceChanges) = Catch<PropertyChanges<OrgFreedesktopSecretService.Properties>>(c => c.Properties.Collections?.Length > 0 && Array.TrueForAll(c.Properties.Collections, p => p.ToString() != path.ToString()));
+            using var watchService = await keyring.Service.WatchPropertiesChangedAsync(serviceHandler);
+            await keyring.Collection(path).DeleteAsync();
+            AssertChanged(await Within(serviceChanges), "Collections");
         }
     }
 }
