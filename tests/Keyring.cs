@@ -47,14 +47,14 @@ namespace Security.Tests
 
         public (ObjectPath, byte[], byte[], string) Secret(string value) => (Session, Array.Empty<byte>(), Encoding.UTF8.GetBytes(value), "text/plain");
 
-        public async Task<ObjectPath> StoreAsync(Dictionary<string, string> attributes, string label, string value, bool replace = true, string collection = LoginPath)
+        public async Task<ObjectPath> StoreAsync(Dictionary<string, string> attributes, string label, string value, bool replace = true)
         {
             var properties = new Dictionary<string, DBusVariantItem>
             {
                 ["org.freedesktop.Secret.Item.Label"] = new DBusVariantItem("s", label),
                 ["org.freedesktop.Secret.Item.Attributes"] = new DBusVariantItem("a{ss}", attributes),
             };
-            var (item, prompt) = await Collection(collection).CreateItemAsync(properties, Secret(value), replace);
+            var (item, prompt) = await Login.CreateItemAsync(properties, Secret(value), replace);
             Xunit.Assert.Equal("/", prompt.ToString());
             return item;
         }

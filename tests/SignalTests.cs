@@ -73,7 +73,7 @@ namespace Security.Tests
             await keyring.Item(path).DeleteAsync();
             Assert.Equal(path.ToString(), await Within(deleted));
         }
-    
+
         [Fact]
         public async Task PropertyChangesCarryTheNewValues()
         {
