@@ -205,10 +205,11 @@ namespace Tmds.DBus.SourceGenerator
                         props.Modified = reader.ReadUInt64();
                         changed?.Add("Modified");
                         break;
-                    // Any property name not listed above throws. A service that exposes an extra
-                    // property on this interface makes both GetAll and change watching fail.
+                    // Any property name not listed above has its variant read past, so a service
+                    // that exposes an extra property on this interface is still read.
                     default:
-                        throw new Exception($"Unexpected key '{key}'.");
+                        reader.ReadVariantValue();
+                        break;
                 }
             }
             return props;

@@ -302,8 +302,8 @@ namespace Tmds.DBus.SourceGenerator
             while (reader.HasNext(headers))
             {
                 var name = reader.ReadString();
-                // Property names other than Collections are not handled, so an unknown key's
-                // variant is not consumed and the loop cannot step past it.
+                // Property names other than Collections are not handled; an unknown key's
+                // variant is read past.
                 switch (name)
                 {
                     case "Collections":
@@ -319,6 +319,9 @@ namespace Tmds.DBus.SourceGenerator
                             changed?.Add("Collections");
                             break;
                         }
+                    default:
+                        reader.ReadVariantValue();
+                        break;
                 }
             }
             return props;

@@ -95,5 +95,38 @@ namespace Security.Tests
             await keyring.Collection(path).DeleteAsync();
             AssertChanged(await Within(serviceChanges), "Collections");
         }
+
+        /// <summary>Sends a PropertiesChanged signal whose changed values hold a property the interface doesn't list before a known one.</summary>
+        private static void SendChanges(Connection sender, string @interface, string name, DBusVariantItem value)
+        {
+            var writer = sender.GetMessageWriter();
+            writer.WriteSignalHeader(null, "/test", "org.freedesktop.DBus.Properties", "PropertiesChanged", "sa{sv}as");
+            writer.WriteString(@interface);
+            writer.WriteDictionary_aesv(new() { ["Type"] = new DBusVariantItem("s", "value"), [name] = value });
+            writer.WriteArray(Array.Empty<string>());
+            MessageBuffer message = writer.CreateMessage();
+            writer.Dispose();
+            Assert.True(sender.TrySendMessage(message));
+        }
+
+        [Fact]
+        public async Task PropertyChangesReadPastUnlistedProperties()
+        {
+            using var keyring = await Keyring.OpenAsync();
+            using var sender = new Connection(Address.Session!);
+            await sender.ConnectAsync();
+
+            var collection = new OrgFreedesktopSecretCollection(keyring.Connection, sender.UniqueName!, "/test");
+            var (collectionHandler, collectionChanges) = Catch<PropertyChanges<OrgFreedesktopSecretCollection.Properties>>(_ => true);
+            using var watchCollection = await collection.WatchPropertiesChangedAsync(collectionHandler);
+            SendChanges(sender, "org.freedesktop.Secret.Collection", "Label", new DBusVariantItem("s", "sent"));
+            Assert.Equal("sent", (await Within(collectionChanges)).Properties.Label);
+
+            var service = new OrgFreedesktopSecretService(keyring.Connection, sender.UniqueName!, "/test");
+            var (serviceHandler, serviceChanges) = Catch<PropertyChanges<OrgFreedesktopSecretService.Properties>>(_ => true);
+            using var watchService = await service.WatchPropertiesChangedAsync(serviceHandler);
+            SendChanges(sender, "org.freedesktop.Secret.Service", "Collections", new DBusVariantItem("ao", new ObjectPath[] { Keyring.LoginPath }));
+            Assert.Equal(Keyring.LoginPath, Assert.Single((await Within(serviceChanges)).Properties.Collections).ToString());
+        }
     }
 }
