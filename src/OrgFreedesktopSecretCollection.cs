@@ -168,8 +168,8 @@ namespace Tmds.DBus.SourceGenerator
             var props = new Properties();
             // The body is an a{sv} array, so each entry is read as a struct holding a name
             // followed by a variant.
-            var headersEnd = reader.ReadArrayStart(DBusType.Struct);
-            while (reader.HasNext(headersEnd))
+            var propertiesEnd = reader.ReadArrayStart(DBusType.Struct);
+            while (reader.HasNext(propertiesEnd))
             {
                 var key = reader.ReadString();
                 switch (key)

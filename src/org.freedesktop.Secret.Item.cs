@@ -164,8 +164,8 @@ namespace Tmds.DBus.SourceGenerator
             var props = new Properties();
             // The array holds dict entries, which share struct alignment, so reading with
             // DBusType.Struct keeps offsets correct.
-            var headersEnd = reader.ReadArrayStart(DBusType.Struct);
-            while (reader.HasNext(headersEnd))
+            var propertiesEnd = reader.ReadArrayStart(DBusType.Struct);
+            while (reader.HasNext(propertiesEnd))
             {
                 var member = reader.ReadString();
                 // Names not listed here have their variant read past; the switch only handles the

@@ -298,8 +298,8 @@ namespace Tmds.DBus.SourceGenerator
             var props = new Properties();
             // GetAll returns an a{sv} dictionary; each entry is read as a key string followed by a
             // variant, so the array is opened with struct alignment for the dict entries.
-            var headers = reader.ReadArrayStart(DBusType.Struct);
-            while (reader.HasNext(headers))
+            var propertiesEnd = reader.ReadArrayStart(DBusType.Struct);
+            while (reader.HasNext(propertiesEnd))
             {
                 var name = reader.ReadString();
                 // Property names other than Collections are not handled; an unknown key's
