@@ -234,7 +234,7 @@ namespace Tmds.DBus.SourceGenerator
                     var reader = message.GetBodyReader();
                     // The first body argument is the interface name; the match rule's Arg0 already
                     // filters on it, so it is read only to move past it.
-                    var @interface = reader.ReadString();
+                    reader.ReadString();
                     var changed = new List<string>();
                     var props = ReadProperties(ref reader, changed);
                     // The invalidated names follow the changed dictionary in the body, so they
