@@ -32,12 +32,12 @@ namespace Tmds.DBus.SourceGenerator
         {
             // The user's handler travels as state and is cast back inside a static lambda, so no
             // closure is allocated per subscription.
-            return connection.AddMatchAsync<object>(rule, static (Message m, object? _) => null!, static (Exception? e, object _, object? _, object? handlerState) => ((Action<Exception?>)handlerState!)(e), (object?)null, handler, emitOnCapturedContext, true);
+            return connection.AddMatchAsync<object>(rule, static (Message m, object? _) => null!, static (Exception? e, object _, object? _, object? handlerState) => ((Action<Exception?>)handlerState!)(e), null, handler, emitOnCapturedContext, true);
         }
 
         public static ValueTask<IDisposable> WatchSignalAsync<T>(Connection connection, MatchRule rule, MessageValueReader<T> reader, Action<Exception, T> handler, bool emitOnCapturedContext = true)
         {
-            return connection.AddMatchAsync(rule, reader, static (Exception? e, T arg, object? _, object? handlerState) => ((Action<Exception?, T>)handlerState!)(e, arg), (object?)null, handler, emitOnCapturedContext, true);
+            return connection.AddMatchAsync(rule, reader, static (Exception? e, T arg, object? _, object? handlerState) => ((Action<Exception?, T>)handlerState!)(e, arg), null, handler, emitOnCapturedContext, true);
         }
 
         public static ValueTask<IDisposable> WatchPropertiesChangedAsync<T>(Connection connection, string destination, string path, string @interface, MessageValueReader<PropertyChanges<T>> reader, Action<Exception, PropertyChanges<T>> handler, bool emitOnCapturedContext = true)
